@@ -28,9 +28,10 @@ namespace Crane.Tests
             File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(app, file));
 
          //the caller records its arguments, then renames the record so it is never read half written
-         Write(CALLER, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/called.tmp\"\n" +
-                       "mv \"$(dirname \"$0\")/called.tmp\" \"$(dirname \"$0\")/" + CALLED + "\"\n");
-         Process.Start("chmod", "+x " + Path.Combine(app, CALLER)).WaitForExit();
+         Write(CALLER, "#!/bin/sh\ncd \"$(dirname \"$0\")\"\necho \"$@\" > called.tmp\n" +
+                       "mv called.tmp " + CALLED + "\n");
+         using (Process chmod = Process.Start("chmod", "+x " + Path.Combine(app, CALLER)))
+            chmod.WaitForExit();
       }
 
       public void Dispose()
