@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -94,6 +95,9 @@ namespace Crane
             }
          }
 
+         //files the update adds, with no previous version to restore
+         List<string> addedFiles = new List<string>();
+
          //apply update
          try
          {
@@ -115,6 +119,8 @@ namespace Crane
                //back up the existing file before the move
                if (File.Exists(targetFilename))
                   File.Move(targetFilename, targetFilename + ".old");
+               else
+                  addedFiles.Add(targetFilename);
 
                File.Move(file, targetFilename);
 
@@ -124,6 +130,9 @@ namespace Crane
                   File.AppendAllText(logPath, Environment.NewLine, Encoding.UTF8);
                }
             }
+
+            //all files moved: the added files stay from here on
+            addedFiles.Clear();
 
             //delete all files in root with the extension ".old"
             foreach (string file in Directory.GetFiles(exePath, "*.old"))
@@ -170,6 +179,10 @@ namespace Crane
                      File.AppendAllText(logPath, Environment.NewLine, Encoding.UTF8);
                   }
                }
+
+               //remove the files the update added
+               foreach (string file in addedFiles)
+                  File.Delete(file);
             }
             catch (Exception ex)
             {

@@ -94,12 +94,14 @@ namespace Crane.Tests
          //the second app.txt in the update tree finds the backup taken and cannot be backed up
          Write("app.txt", "old app");
          Write("update/app.txt", "new app");
+         Write("update/added.txt", "added before the failure");
          Write("update/sub/app.txt", "new app too");
 
          Run(CALLER, EndedPid(), "update", "update.zip", "true");
 
          Assert.Equal("old app", Read("app.txt"));
          Assert.Empty(Directory.GetFiles(app, "*.old"));
+         Assert.False(File.Exists(Path.Combine(app, "added.txt")));
          Assert.Contains("Restoring: app.txt", Read("Crane.log"));
          Assert.Equal("/updated", CallerArguments(10));
       }
