@@ -249,11 +249,11 @@ namespace Crane
       {
          try
          {
-            string spaceFile = Path.Combine(exePath, filename);
+            string filePath = Path.Combine(exePath, filename);
 
-            if (File.Exists(spaceFile))
+            if (File.Exists(filePath))
             {
-               File.Delete(spaceFile);
+               File.Delete(filePath);
 
                if (logPath != "")
                {
